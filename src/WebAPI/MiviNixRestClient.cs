@@ -74,9 +74,8 @@ namespace APIServiceClient.WebAPI
         }
 
         /// <summary>
-        /// Takes the first Authorization header value as the token; GetValues throws if the header
-        /// is absent. The value is later prefixed with "Bearer ", so a header that already holds
-        /// the scheme ends up with it twice.
+        /// Takes the first Authorization header value, without a leading "Bearer " scheme, as the
+        /// token; GetValues throws if the header is absent.
         /// </summary>
         public MiviNixRestClient(HttpClient httpClient)
         {
@@ -84,6 +83,7 @@ namespace APIServiceClient.WebAPI
             authClient = new RestClient(authAddress);
             apiClient = new RestClient(apiAddress);
             _bearerToken = httpClient.DefaultRequestHeaders.GetValues("Authorization").FirstOrDefault();
+            if (_bearerToken.StartsWith("Bearer ")) { _bearerToken = _bearerToken.Substring("Bearer ".Length); }
         }
 
         /// <summary>
