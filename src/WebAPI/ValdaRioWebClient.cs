@@ -32,9 +32,7 @@ namespace APIServiceClient.WebAPI
 
         public async Task<GroupSearchDTO> GetGroupsBySearchCriteria(string search)
         {
-            // The search text goes into the query unencoded, so characters like & or # change the
-            // request.
-            var url = $"v2/search/groups?q={search}";
+            var url = $"v2/search/groups?q={Uri.EscapeDataString(search)}";
             // GetStringAsync throws on any non-success status.
             var content = await _httpClient.GetStringAsync(url);
             return JsonConvert.DeserializeObject<GroupSearchDTO>(content);
@@ -42,14 +40,14 @@ namespace APIServiceClient.WebAPI
 
         public async Task<ServiceSearchDTO> GetServicesBySearchCriteria(string search)
         {
-            var url = $"v2/search/services?q={search}";
+            var url = $"v2/search/services?q={Uri.EscapeDataString(search)}";
             var content = await _httpClient.GetStringAsync(url);
             return JsonConvert.DeserializeObject<ServiceSearchDTO>(content);
         }
 
         public async Task<UserSearch> GetUsersBySearchCriteria(string search)
         {
-            var url = $"v2/search/users?q={search}";
+            var url = $"v2/search/users?q={Uri.EscapeDataString(search)}";
             var content = await _httpClient.GetStringAsync(url);
             return JsonConvert.DeserializeObject<UserSearch>(content);
         }

@@ -69,6 +69,11 @@ namespace APIServiceClient.Tests
             var user = Assert.Single((await search.GetUsersBySearchCriteria("fisch")).Results);
             Assert.Equal(("65a1f0c2b4d3e8a9c7f01c02", "Tomas", "Fischer"), (user.Id, user.Data.FirstName, user.Data.LastName));
             Assert.Empty((await search.GetGroupsBySearchCriteria("no such name")).Results);
+
+            // The whole text is searched for, "#" and all.
+            Assert.Equal("C# Users Group", Assert.Single((await search.GetGroupsBySearchCriteria("C# Users")).Results).Data.Name);
+            Assert.Empty((await search.GetServicesBySearchCriteria("C# Users")).Results);
+            Assert.Empty((await search.GetUsersBySearchCriteria("C# Users")).Results);
         }
 
         [Fact]
