@@ -180,24 +180,24 @@ namespace APIServiceClient.WebAPI
                 var restClient = new RestClient(authority);
                 var restRequest = new RestRequest(pathAndQuery);
                 restRequest.AddParameter("Authorization", string.Format("Bearer " + _bearerToken), ParameterType.HttpHeader);
-                IRestResponse repsonse = restClient.Execute(restRequest);
+                IRestResponse contentResponse = restClient.Execute(restRequest);
 
-                if (repsonse.StatusCode != System.Net.HttpStatusCode.OK)
+                if (contentResponse.StatusCode != HttpStatusCode.OK)
                 {
-                    response.Error = string.Format("Failed to get content server.  Response = {0}", repsonse.ResponseStatus);
+                    response.Error = string.Format("Failed to get content server.  Response = {0}", contentResponse.ResponseStatus);
                     return response;
                 }
                 
                 // A brace anywhere in the body is taken as JSON; otherwise the body is read as a
                 // string array and its last entry is the download link.
-                var isJSON = repsonse.Content.Contains("{");
-                var value = isJSON ? null : JsonConvert.DeserializeObject<System.Collections.Generic.List<string>>(repsonse.Content)?.Last();
+                var isJSON = contentResponse.Content.Contains("{");
+                var value = isJSON ? null : JsonConvert.DeserializeObject<System.Collections.Generic.List<string>>(contentResponse.Content)?.Last();
                 return new ReportDownload
                 {
                     Error = null,
                     IsJSON = isJSON,
                     DownloadURL = value,
-                    JSON = isJSON ? repsonse.Content : null
+                    JSON = isJSON ? contentResponse.Content : null
                 };
             } catch(Exception e)
             {
