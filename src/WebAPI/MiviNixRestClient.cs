@@ -211,8 +211,7 @@ namespace APIServiceClient.WebAPI
         /// </summary>
         public string GetResponseAsJson(string Uri)
         {
-            IRestResponse result = Get(Uri);
-            return result.Content;
+            return Get(Uri).Content;
         }
 
         /// <summary>
@@ -220,14 +219,12 @@ namespace APIServiceClient.WebAPI
         /// </summary>
         public T GetResponseAsType<T>(string Uri)
         {
-            var result = Get(Uri);
-            return GetData<T>(result);
+            return GetData<T>(Get(Uri));
         }
 
         public async Task<T> GetResponseAsTypeAsync<T>(string Uri)
         {
-            var result = await GetAsync(Uri);
-            return GetData<T>(result);
+            return GetData<T>(await GetAsync(Uri));
         }
 
         public IRestResponse Get(string Uri)
@@ -265,8 +262,7 @@ namespace APIServiceClient.WebAPI
 
         public string GetPostResponseAsJson(string Uri, string Body)
         {
-            IRestResponse result = Post(Uri, Body);
-            return result.Content;
+            return Post(Uri, Body).Content;
         }
 
         /// <summary>
@@ -285,8 +281,7 @@ namespace APIServiceClient.WebAPI
             } 
             else
             {
-                var content = response.Content;
-                throw new Exception("Web API Error : " + response.StatusCode.ToString() + " : " + content);
+                throw new Exception("Web API Error : " + response.StatusCode.ToString() + " : " + response.Content);
             }
         }
 
@@ -306,8 +301,7 @@ namespace APIServiceClient.WebAPI
                 return response;
             } else
             {
-                var content = response.Content;
-                throw new Exception("Web API Error : " + response.StatusCode.ToString() + " : " + content);
+                throw new Exception("Web API Error : " + response.StatusCode.ToString() + " : " + response.Content);
             }
         }
 
